@@ -189,11 +189,11 @@ namespace PSRun
 			}
 
 			// Create a .config file for .NET 4.0 activation.
-			var activationFolder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\ActivationConfig";
+			var activationFolder = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "ActivationConfig");
 			try
 			{
 				_activationFolder = Directory.CreateDirectory(activationFolder);
-				using (var stream = File.CreateText(activationFolder + "\\powershell.exe.activation_config"))
+				using (var stream = File.CreateText(Path.Combine(activationFolder, "powershell.exe.activation_config")))
 				{
 					stream.WriteLine("<?xml version='1.0'?>");
 					stream.WriteLine("<configuration>");
